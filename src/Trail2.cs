@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Xml;
 using Common;
 using Common.Xml;
 using Common.Time;
