@@ -244,9 +244,9 @@ namespace Explorer.Objects
             this.isFading = XmlParser.ParseBoolAttribute("isFading", rootElem, this.isFading);
             this.drawBefore = XmlParser.ParseBoolAttribute("drawBefore", rootElem, this.drawBefore);
             this.drawAfter = XmlParser.ParseBoolAttribute("drawAfter", rootElem, this.drawAfter);
-            // The XML holds a percentage and is stored as a fraction, matching the
-            // CurvaturePrecisionPercent property.
-            this.curvaturePrecision = XmlParser.ParseFloatAttribute("curvaturePrecisionPercent", rootElem, this.curvaturePrecision) / 100.0f;
+            // The XML holds a percentage, as does the default passed here, and is stored as a
+            // fraction, matching the CurvaturePrecisionPercent property.
+            this.curvaturePrecision = XmlParser.ParseFloatAttribute("curvaturePrecisionPercent", rootElem, this.curvaturePrecision * 100.0f) / 100.0f;
             this.curvaturePrecisionPasses = XmlParser.ParseIntAttribute("curvaturePrecisionPasses", rootElem, this.curvaturePrecisionPasses);
             // Stored pre-scaled by tan(30 degrees) so it can be compared with distances scaled by
             // tan(fov/2); the getter and setter use the scaled value directly.
