@@ -333,10 +333,13 @@ namespace Explorer.Objects
 
                 bool indexIsValid = false;
 
-                // A fresh trail (tailId below zero) and every relative trail are sampled in full;
-                // only an absolute trail with points already present is extended from the tail.
+                // A fresh trail (tailId below zero), every relative trail and an absolute trail
+                // that does not draw before (its startBound moves with the time) are sampled in
+                // full; only an absolute trail drawing before with points already present is
+                // extended from the tail.
                 if (this.tailId < 0 ||
-                    this.isRelative)
+                    this.isRelative ||
+                    !this.drawBefore)
                 {
                     indexIsValid = this.CheckIfAnimdataIsReady(animdataPosition, animdataOrientation, false);
                 }
@@ -350,7 +353,8 @@ namespace Explorer.Objects
                 if (indexIsValid)
                 {
                     if (this.tailId < 0 ||
-                        this.isRelative)
+                        this.isRelative ||
+                        !this.drawBefore)
                     {
                         this.RetrievePositions(animdataPosition, animdataOrientation, false);
                     }
