@@ -102,6 +102,23 @@ namespace Explorer
             }
         }
 
+        /// <summary>
+        /// The number of segments drawn: the unused slots after them are zero and clear.
+        /// </summary>
+        public static int DrawnSegments(LineMesh mesh)
+        {
+            int count = 0;
+
+            while (mesh.vertices != null && count * 2 + 1 < mesh.vertices.Length &&
+                !(mesh.vertices[count * 2].Equals(UnityEngine.Vector3.zero) && mesh.vertices[count * 2 + 1].Equals(UnityEngine.Vector3.zero) &&
+                mesh.colors[count * 2].Equals(UnityEngine.Color.clear) && mesh.colors[count * 2 + 1].Equals(UnityEngine.Color.clear)))
+            {
+                count++;
+            }
+
+            return count;
+        }
+
         #endregion
 
         #region private static methods
@@ -146,21 +163,12 @@ namespace Explorer
             return times.Count >= 2;
         }
 
-        /// <summary>
-        /// The mesh and its drawn segments; the unused slots at the end are zero and clear.
-        /// </summary>
         private static void Print(LineMesh mesh)
         {
             System.Console.WriteLine("{0}: enabled {1}, width {2}, at {3} from the camera", mesh.name, mesh.enabled, Format(mesh.width), Format((UnityEngine.Vector3)mesh.position));
 
-            for (int i = 0; mesh.vertices != null && i + 1 < mesh.vertices.Length; i += 2)
+            for (int i = 0; i < DrawnSegments(mesh) * 2; i += 2)
             {
-                if (mesh.vertices[i].Equals(UnityEngine.Vector3.zero) && mesh.vertices[i + 1].Equals(UnityEngine.Vector3.zero) &&
-                    mesh.colors[i].Equals(UnityEngine.Color.clear) && mesh.colors[i + 1].Equals(UnityEngine.Color.clear))
-                {
-                    break;
-                }
-
                 System.Console.WriteLine("segment {0}: {1} {2} -> {3} {4}", i / 2, Format(mesh.vertices[i]), Format(mesh.colors[i]), Format(mesh.vertices[i + 1]), Format(mesh.colors[i + 1]));
             }
         }
