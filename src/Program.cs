@@ -147,10 +147,14 @@ namespace Explorer
                     continue;
                 }
 
+                if (parts.Length != values.Length)
+                {
+                    return false;
+                }
+
                 for (int i = 0; i < values.Length; i++)
                 {
-                    if (parts.Length != values.Length ||
-                        !double.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i]))
+                    if (!double.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i]))
                     {
                         return false;
                     }
