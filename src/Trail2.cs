@@ -24,6 +24,7 @@ namespace Explorer.Objects
 
             this.vertices = new Vector3[this.numOfPoints * 2];
             this.colors = new Color[this.vertices.Length];
+            this.alphaColors = new Color[this.vertices.Length];
             this.pointList = new List<Point>();
 
             this.fadeDistanceAlpha = new DependentState<float>(0.0f);
@@ -390,20 +391,22 @@ namespace Explorer.Objects
             }
 
             // In local mode the mesh goes onto the nearest grandparent or great-grandparent that
-            // has a spheroid body.
+            // has a spheroid body, or onto the grandparent when neither has one.
             if (this.isLocal)
             {
                 if (this.parent.parent.GetSpheroidBody() != null)
                 {
                     this.referenceObject = this.parent.parent;
                 }
-                else if (this.parent.parent.parent.GetSpheroidBody() != null)
+                else if (this.parent.parent.parent != null &&
+                    this.parent.parent.parent.GetSpheroidBody() != null)
                 {
                     this.referenceObject = this.parent.parent.parent;
                 }
                 else
                 {
                     Console.Get().Write("[Trail2] Error: Could not find spheroid body in parents.", false);
+                    this.referenceObject = this.parent.parent;
                 }
 
                 this.lineMesh = new LineMesh(this.referenceObject, this.parent.id + " trail2 (on " + this.referenceObject.id + ")");
@@ -742,13 +745,17 @@ namespace Explorer.Objects
             tempTime = this.startBound;
             animdataPosition.GetStateAtTime(ref this.tempPositionState, out tempPositionIsValid, tempTime);
 
-            if (!tempPositionIsValid)
+            if (this.isLocal)
+            {
+                animdataOrientation.GetStateAtTime(ref this.tempOrientationState, out tempOrientationIsValid, tempTime);
+            }
+
+            if (!tempPositionIsValid ||
+                (this.isLocal && !tempOrientationIsValid))
             {
                 return;
             }
 
-            // Only position validity is checked here, and the orientation buffer still holds the
-            // state from the live point's time.
             this.AddPoint(tempTime, false, true);
         }
 
@@ -823,6 +830,7 @@ namespace Explorer.Objects
 
                 this.vertices = new Vector3[bufferSize];
                 this.colors = new UnityEngine.Color[bufferSize];
+                this.alphaColors = new UnityEngine.Color[bufferSize];
             }
         }
 
@@ -1034,13 +1042,13 @@ namespace Explorer.Objects
 
             UnityEngine.Color tempColor = UnityEngine.Color.clear;
 
-            // Colours are rebuilt in Update each frame, so multiplying them here does not build up
-            // over frames.
+            // The camera's alpha goes into a copy of the colours, so it does not build up when
+            // several cameras render in a frame or a frame renders without an Update.
             for (int i = 0; i < this.colors.Length; i++)
             {
                 tempColor = this.colors[i];
                 tempColor.a = Mathf.Min(tempColor.a * alpha, 1.0f);
-                this.colors[i] = tempColor;
+                this.alphaColors[i] = tempColor;
             }
         }
 
@@ -1052,7 +1060,7 @@ namespace Explorer.Objects
                 return;
             }
 
-            this.lineMesh.SetVertices(ref this.vertices, ref this.colors);
+            this.lineMesh.SetVertices(ref this.vertices, ref this.alphaColors);
             this.lineMesh.width = this.thickness;
         }
 
@@ -1078,6 +1086,7 @@ namespace Explorer.Objects
 
                 this.vertices = null;
                 this.colors = null;
+                this.alphaColors = null;
                 
                 this.pointList.Clear();
                 this.pointList = null;
@@ -1149,6 +1158,8 @@ namespace Explorer.Objects
         private Vector3[] vertices;
 
         private Color[] colors;
+
+        private Color[] alphaColors;
 
         private List<Point> pointList;
         

@@ -3,6 +3,7 @@ using System.IO;
 using Common;
 using Explorer.Animation;
 using Explorer.Content;
+using Explorer.Objects;
 using UnityEngine;
 using Xunit;
 
@@ -105,6 +106,13 @@ namespace Explorer.Tests
                 Vector3d ground = vertex.normalized * (vertex.magnitude - 20.0);
                 Assert.Equal(1.0, (ground.x * ground.x + ground.y * ground.y) / (6378.137 * 6378.137) + ground.z * ground.z / (6356.752 * 6356.752), 5);
             }
+
+            // With no spheroid body in the grandparent or great-grandparent, or no great-grandparent, the mesh goes onto the grandparent.
+            SystemObject station = new SystemObject(new SystemObject(null, "Barycentre"), "Station");
+            new Trail2(new SystemObject(station, "Probe"), "probe trail", 64, true);
+            Assert.Same(station, LineMesh.meshes[LineMesh.meshes.Count - 1].owner);
+            new Trail2(station, "station trail", 64, true);
+            Assert.Same(station.parent, LineMesh.meshes[LineMesh.meshes.Count - 1].owner);
         }
 
         [Fact]
@@ -118,6 +126,10 @@ namespace Explorer.Tests
             // Eased toward 1 at fadeDistanceSpeed 2 a second: 0.2 after 0.1 s, 0.36 after 0.2 s.
             Assert.Equal(0.36f, scene.LastAlpha, 4);
             Scene.Near(scene.satellite.worldPosition - scene.camera.position, (Vector3)scene.Mesh.position);
+
+            // A second camera in the same frame gets its own alpha, 0.2 after its first 0.1 s, not one on top of the first's.
+            scene.satellite.PostCameraUpdate(Program.CreateCamera(scene.earth));
+            Assert.Equal(0.2f, scene.LastAlpha, 4);
         }
 
         [Fact]
