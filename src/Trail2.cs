@@ -839,8 +839,8 @@ namespace Explorer.Objects
             // The offset moves positions, which are relative to the parent body, into the mesh
             // space of this object; it is zero in local mode, where the mesh sits on the reference
             // object.
-            Vector3d orientation = animdataPosition.GetParentBody().worldPosition - this.parent.worldPosition;
-            orientation = this.isLocal ? Vector3d.zero : orientation;
+            Vector3d offset = animdataPosition.GetParentBody().worldPosition - this.parent.worldPosition;
+            offset = this.isLocal ? Vector3d.zero : offset;
             float percentage = 1.0f;
             bool foundStart = false;
             double interpolationTime = 0.0;
@@ -870,8 +870,8 @@ namespace Explorer.Objects
                     // passes exactly through the object's current position at full colour.
                     if (this.pointList[i + 1].time > this.dynamicPoint.time)
                     {
-                        this.vertices[vertexId * 2] = (Vector3)(this.pointList[i].position + orientation);       //point A
-                        this.vertices[vertexId * 2 + 1] = (Vector3)(this.dynamicPoint.position + orientation);     //point B
+                        this.vertices[vertexId * 2] = (Vector3)(this.pointList[i].position + offset);       //point A
+                        this.vertices[vertexId * 2 + 1] = (Vector3)(this.dynamicPoint.position + offset);     //point B
                         // Fade fraction runs from 0 at startBound to 1 at the live time; e.g. with
                         // startBound 0, point time 25 and live time 100 this gives 0.25 toward the
                         // back colour.
@@ -879,8 +879,8 @@ namespace Explorer.Objects
                         this.colors[vertexId * 2] = this.isFading ? UnityEngine.Color.Lerp(this.fadeBackColor, this.color, percentage) : this.color; //point A
                         this.colors[vertexId * 2 + 1] = this.color;                    //point B
                         vertexId++;
-                        this.vertices[vertexId * 2] = (Vector3)(this.dynamicPoint.position + orientation);       //point A
-                        this.vertices[vertexId * 2 + 1] = (Vector3)(this.pointList[i + 1].position + orientation);     //point B
+                        this.vertices[vertexId * 2] = (Vector3)(this.dynamicPoint.position + offset);       //point A
+                        this.vertices[vertexId * 2 + 1] = (Vector3)(this.pointList[i + 1].position + offset);     //point B
                         this.colors[vertexId * 2] = this.color;                    //point A
                         // Ahead of the live point the fraction is measured from endBound, so it
                         // reaches the front colour at the far end.
@@ -892,8 +892,8 @@ namespace Explorer.Objects
                     }
                 }
 
-                this.vertices[vertexId * 2] = (Vector3)(this.pointList[i].position + orientation);        //point A
-                this.vertices[vertexId * 2 + 1] = (Vector3)(this.pointList[i + 1].position + orientation);      //point B
+                this.vertices[vertexId * 2] = (Vector3)(this.pointList[i].position + offset);        //point A
+                this.vertices[vertexId * 2 + 1] = (Vector3)(this.pointList[i + 1].position + offset);      //point B
 
                 for (int j = 0; j < 2; j++)
                 {
@@ -926,8 +926,8 @@ namespace Explorer.Objects
                 if (this.pointList[vertexId].time >= this.startBound &&
                     this.dynamicPoint.time <= this.endBound)
                 {
-                    this.vertices[vertexId * 2] = (Vector3)(this.pointList[vertexId].position + orientation);       //point A
-                    this.vertices[vertexId * 2 + 1] = (Vector3)(this.dynamicPoint.position + orientation);     //point B
+                    this.vertices[vertexId * 2] = (Vector3)(this.pointList[vertexId].position + offset);       //point A
+                    this.vertices[vertexId * 2 + 1] = (Vector3)(this.dynamicPoint.position + offset);     //point B
                     percentage = (float)((this.pointList[vertexId].time - this.startBound) / (this.dynamicPoint.time - this.startBound));
                     this.colors[vertexId * 2] = this.isFading ? UnityEngine.Color.Lerp(this.fadeBackColor, this.color, percentage) : this.color; //point A
                     this.colors[vertexId * 2 + 1] = this.color;                    //point B
@@ -943,8 +943,8 @@ namespace Explorer.Objects
                 if (this.dynamicPoint.time >= this.startBound &&
                     this.dynamicPoint.time <= this.endBound)
                 {
-                    this.vertices[vertexId * 2] = (Vector3)(this.startPoint.position + orientation);       //point A
-                    this.vertices[vertexId * 2 + 1] = (Vector3)(this.dynamicPoint.position + orientation); //point B
+                    this.vertices[vertexId * 2] = (Vector3)(this.startPoint.position + offset);       //point A
+                    this.vertices[vertexId * 2 + 1] = (Vector3)(this.dynamicPoint.position + offset); //point B
                     this.colors[vertexId * 2] = this.isFading ? this.fadeBackColor : this.color;      //point A
                     this.colors[vertexId * 2 + 1] = this.color;                //point B
                     vertexId++;
