@@ -1023,11 +1023,11 @@ namespace Explorer.Objects
             {
                 // Exponential ease toward the target alpha at fadeDistanceSpeed per second, using
                 // the frame delta time.
-                alpha = Mathf.Lerp(alpha, 1.0f, (float)this.fadeDistanceSpeed * deltatime);
+                alpha = Mathf.Lerp(alpha, 1.0f, this.fadeDistanceSpeed * deltatime);
             }
             else
             {
-                alpha = Mathf.Lerp(alpha, 0.0f, (float)this.fadeDistanceSpeed * deltatime);
+                alpha = Mathf.Lerp(alpha, 0.0f, this.fadeDistanceSpeed * deltatime);
             }
 
             this.fadeDistanceAlpha[explorerCamera] = alpha;
